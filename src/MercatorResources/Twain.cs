@@ -241,6 +241,10 @@ namespace MercatorResources
                 m_dynamicDotNetTwain.CloseSource();
                 return false;
             }
+            // The engine outlives each acquisition: the handlers of an earlier one are taken off.
+            m_dynamicDotNetTwain.OnPostTransfer -= dynamicDotNetTwain_OnPostTransferForMultiPagePDF;
+            m_dynamicDotNetTwain.OnPostAllTransfers -= dynamicDotNetTwain_OnPostAllTransfersForMultiPagePDF;
+            m_dynamicDotNetTwain.OnPostTransfer -= dynamicDotNetTwain_OnPostTransferForSingleFilePage;
             if (format == FormatEnum.PdfMultiPage)
             {
                 m_indexList = new IndexList();

@@ -1,0 +1,7 @@
+namespace EmbeddedAssets
+{
+    internal static class DefaultData
+    {
+        public const string CompanyName = "Vendor";
+    }
+}
