@@ -50,9 +50,9 @@ namespace MercatorResources.Tests
             Assert.Equal(new Size(32, 16), m_resources.Image("Blank.png").Size);
         }
 
-        // Under Mono, libgdiplus hands a memory font to Pango after Pango has listed the private
-        // collection's (then empty) fonts, so what is painted is Pango's missing-glyph box, or
-        // nothing: the test holds to what the library itself decides.
+        // Under Mono, Pango's match for a font added from memory finds none (FC_DEBUG=1 prints
+        // "Null pattern"), so what is painted is Pango's missing-glyph box, or nothing: the test
+        // holds to what the library itself decides.
         [Fact]
         public void GlyphsArePaintedInTheColourOnBitmapsOfTheSizeOnePerCharacter()
         {
