@@ -118,6 +118,7 @@ namespace MercatorResources.Tests
             Assert.Contains("V_NAME='TWDEVICE_Webcam' AND (V_DEVICE='*' AND V_USER='*'", sent[1]);
 
             Globals.ParamPos.Clear();
+            Assert.Equal("", MakeTwain(DeviceEnum.DynamicDotNetTwain, m_engine).GetDevice());
             Globals.IsMajuro = true;
             Globals.RepData = "Data Source=localhost,1;Connect Timeout=2;Integrated Security=false;User ID=none;Password=none";
             try

@@ -93,10 +93,9 @@ namespace MercatorResources
         }
         public Image Image(string resourceName)
         {
-            using (Stream memoryStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Mercator.Resources.Resources." + resourceName))
-            {
-                return System.Drawing.Image.FromStream(memoryStream);
-            }
+            // The stream is left open: the image reads from it for as long as the image lives.
+            Stream memoryStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Mercator.Resources.Resources." + resourceName);
+            return System.Drawing.Image.FromStream(memoryStream);
         }
         public Image DrawGlyph(char charToDraw, GlyphFontsEnum fontName, Color color, Size imageSize, int fontSize)
         {
@@ -110,14 +109,12 @@ namespace MercatorResources
                 glyphFontStream.Read(fontBuffer, 0, (int)glyphFontStream.Length);
                 Marshal.Copy(fontBuffer, 0, fontData, (int)glyphFontStream.Length);
 
+                Bitmap bmp;
                 using (var customFont = new PrivateFontCollection())
                 {
                     customFont.AddMemoryFont(fontData, (int)glyphFontStream.Length);
                     
                     glyphFontStream.Close();
-                    
-                    //'Release the memory allocated to font file in byte array.
-                    Marshal.FreeCoTaskMem(fontData);
                     
                     // FontAwesome_Pro is drawn in its regular style; every other glyph font is
                     // drawn in bold.
@@ -128,14 +125,14 @@ namespace MercatorResources
                     using (MyCustFont)
                     {
                         // The caller owns the returned bitmap and must dispose it.
-                        var bmp = new Bitmap(imageSize.Width, imageSize.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                        bmp = new Bitmap(imageSize.Width, imageSize.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                         using (Graphics g = Graphics.FromImage(bmp))
                         {
                             g.Clear(Color.Transparent);
                             g.SmoothingMode = SmoothingMode.HighQuality;
                             g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
                             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                            var sf = new StringFormat();
+                            using var sf = new StringFormat();
                             sf.Alignment = StringAlignment.Center;
                             sf.LineAlignment = StringAlignment.Center;
                             
@@ -149,9 +146,12 @@ namespace MercatorResources
                             }
                             g.Flush();
                         }
-                        return bmp;
                     }
                 }
+
+                //'Release the memory allocated to font file in byte array, once the font collection that uses it is gone.
+                Marshal.FreeCoTaskMem(fontData);
+                return bmp;
             }
         }
 
@@ -178,9 +178,6 @@ namespace MercatorResources
 
                     glyphFontStream.Close();
 
-                    //'Release the memory allocated to font file in byte array.
-                    Marshal.FreeCoTaskMem(fontData);
-
                     Font MyCustFont = fontName != GlyphFontsEnum.FontAwesome_Pro
                                           ? new Font(customFont.Families[0], fontSize, FontStyle.Bold)
                                           : new Font(customFont.Families[0], fontSize);
@@ -195,7 +192,7 @@ namespace MercatorResources
                                 g.SmoothingMode = SmoothingMode.HighQuality;
                                 g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
                                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                                var sf = new StringFormat();
+                                using var sf = new StringFormat();
                                 sf.Alignment = StringAlignment.Center;
                                 sf.LineAlignment = StringAlignment.Center;
 
@@ -211,6 +208,9 @@ namespace MercatorResources
                         }
                     }
                 }
+
+                //'Release the memory allocated to font file in byte array, once the font collection that uses it is gone.
+                Marshal.FreeCoTaskMem(fontData);
             }
             return retval.ToArray();
         }

@@ -142,7 +142,8 @@ namespace MercatorResources
                     }
                 }
             }
-            return Globals.ParamPos[q];
+            // With neither a tunnel nor a Majuro station there is no database to ask: no device is set.
+            return Globals.ParamPos.TryGetValue(q, out var value) ? value : "";
         }
 
         public byte[] AcquireFromCamToBytes(short sourceIndex)
@@ -203,7 +204,15 @@ namespace MercatorResources
                 // The wait window is cleared before ShowDialog, which blocks until the preview
                 // closes.
                 Api.WaitClear();
+                if (!ok)
+                {
+                    Dialogs.Stop("Echec de l'ouverture de l'acquisition : " + m_dynamicDotNetTwain.ErrorString);
+                    m_dynamicDotNetTwain.CloseSource();
+                    return false;
+                }
                 frm.ShowDialog(Globals.WinFiche);
+                // The source is closed once the preview is gone, after a capture or Back.
+                m_dynamicDotNetTwain.CloseSource();
                 if (frm.DialogResult == DialogResult.OK) return true;
             }
 
