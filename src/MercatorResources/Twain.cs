@@ -336,7 +336,7 @@ namespace MercatorResources
             InitializeComponent();
         }
 
-        private void Max_Winx86_1_Load(object sender, EventArgs e)
+        private void TwainVideo_Load(object sender, EventArgs e)
         {
             _Divers.ChangeForeColor(panel1);
         }
@@ -437,7 +437,7 @@ namespace MercatorResources
             this.Name = "TwainVideo";
             this.ShowIcon = false;
             this.ShowInTaskbar = false;
-            this.Load += new System.EventHandler(this.Max_Winx86_1_Load);
+            this.Load += new System.EventHandler(this.TwainVideo_Load);
             this.Resize += new System.EventHandler(this.TwainVideo_Resize);
             this.panel1.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)(this.VideoBox)).EndInit();
