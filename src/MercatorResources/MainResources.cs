@@ -169,7 +169,7 @@ namespace MercatorResources
                 //'Fit the font file into byte array.
                 var fontData = Marshal.AllocCoTaskMem((int)glyphFontStream.Length);
                 var fontBuffer = new byte[glyphFontStream.Length];
-                int offset = glyphFontStream.Read(fontBuffer, 0, (int)glyphFontStream.Length);
+                glyphFontStream.Read(fontBuffer, 0, (int)glyphFontStream.Length);
                 Marshal.Copy(fontBuffer, 0, fontData, (int)glyphFontStream.Length);
 
                 using (var customFont = new PrivateFontCollection())

@@ -273,7 +273,7 @@ namespace MercatorResources
         {
             // Each transfer appends the current count, so three pages give the indexes 0, 1, 2 in
             // transfer order.
-            var i = m_indexList.Add(m_indexList.Count);
+            m_indexList.Add(m_indexList.Count);
         }
 
         /// <summary>
