@@ -56,13 +56,13 @@ namespace MercatorResources
         public DataSet XmlToDataSet(string resourceName)
         {
             var ds = new DataSet();
-            using (Stream xmlSchemaStream =
+            using (Stream xmlStream =
                 Assembly.GetExecutingAssembly().GetManifestResourceStream("Mercator.Resources.Resources." +
                                                                           resourceName))
             {
                 try
                 {
-                    ds.ReadXml(xmlSchemaStream);
+                    ds.ReadXml(xmlStream);
                 }
                 catch (Exception ex)
                 {
@@ -94,8 +94,8 @@ namespace MercatorResources
         public Image Image(string resourceName)
         {
             // The stream is left open: the image reads from it for as long as the image lives.
-            Stream memoryStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Mercator.Resources.Resources." + resourceName);
-            return System.Drawing.Image.FromStream(memoryStream);
+            Stream imageStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Mercator.Resources.Resources." + resourceName);
+            return System.Drawing.Image.FromStream(imageStream);
         }
         public Image DrawGlyph(char charToDraw, GlyphFontsEnum fontName, Color color, Size imageSize, int fontSize)
         {
@@ -110,19 +110,19 @@ namespace MercatorResources
                 Marshal.Copy(fontBuffer, 0, fontData, (int)glyphFontStream.Length);
 
                 Bitmap bmp;
-                using (var customFont = new PrivateFontCollection())
+                using (var fontCollection = new PrivateFontCollection())
                 {
-                    customFont.AddMemoryFont(fontData, (int)glyphFontStream.Length);
+                    fontCollection.AddMemoryFont(fontData, (int)glyphFontStream.Length);
                     
                     glyphFontStream.Close();
                     
                     // FontAwesome_Pro is drawn in its regular style; every other glyph font is
                     // drawn in bold.
-                    Font MyCustFont = fontName != GlyphFontsEnum.FontAwesome_Pro
-                                          ? new Font(customFont.Families[0], fontSize, FontStyle.Bold)
-                                          : new Font(customFont.Families[0], fontSize);
+                    Font glyphFont = fontName != GlyphFontsEnum.FontAwesome_Pro
+                                          ? new Font(fontCollection.Families[0], fontSize, FontStyle.Bold)
+                                          : new Font(fontCollection.Families[0], fontSize);
                     
-                    using (MyCustFont)
+                    using (glyphFont)
                     {
                         // The caller owns the returned bitmap and must dispose it.
                         bmp = new Bitmap(imageSize.Width, imageSize.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
@@ -142,7 +142,7 @@ namespace MercatorResources
                                 // and the glyph is centred inside it. Height 32 with fontSize 16
                                 // gives a 4-pixel shift. A fontSize above the height gives a
                                 // negative offset, e.g. height 16 with fontSize 24 gives -2.
-                                g.DrawString(new string(charToDraw, 1), MyCustFont, brush, new Rectangle(0, (imageSize.Height - fontSize)/4, imageSize.Width, imageSize.Height), sf);
+                                g.DrawString(new string(charToDraw, 1), glyphFont, brush, new Rectangle(0, (imageSize.Height - fontSize)/4, imageSize.Width, imageSize.Height), sf);
                             }
                             g.Flush();
                         }
@@ -172,16 +172,16 @@ namespace MercatorResources
                 glyphFontStream.Read(fontBuffer, 0, (int)glyphFontStream.Length);
                 Marshal.Copy(fontBuffer, 0, fontData, (int)glyphFontStream.Length);
 
-                using (var customFont = new PrivateFontCollection())
+                using (var fontCollection = new PrivateFontCollection())
                 {
-                    customFont.AddMemoryFont(fontData, (int)glyphFontStream.Length);
+                    fontCollection.AddMemoryFont(fontData, (int)glyphFontStream.Length);
 
                     glyphFontStream.Close();
 
-                    Font MyCustFont = fontName != GlyphFontsEnum.FontAwesome_Pro
-                                          ? new Font(customFont.Families[0], fontSize, FontStyle.Bold)
-                                          : new Font(customFont.Families[0], fontSize);
-                    using (MyCustFont)
+                    Font glyphFont = fontName != GlyphFontsEnum.FontAwesome_Pro
+                                          ? new Font(fontCollection.Families[0], fontSize, FontStyle.Bold)
+                                          : new Font(fontCollection.Families[0], fontSize);
+                    using (glyphFont)
                     {
                         foreach (char charToDraw in charsToDraw)
                         {
@@ -200,7 +200,7 @@ namespace MercatorResources
                                 {
                                     // Same offset as in DrawGlyph, so glyphs drawn singly and in
                                     // batches line up.
-                                    g.DrawString(new string(charToDraw, 1), MyCustFont, brush, new Rectangle(0, (imageSize.Height - fontSize) / 4, imageSize.Width, imageSize.Height), sf);
+                                    g.DrawString(new string(charToDraw, 1), glyphFont, brush, new Rectangle(0, (imageSize.Height - fontSize) / 4, imageSize.Width, imageSize.Height), sf);
                                 }
                                 g.Flush();
                             }

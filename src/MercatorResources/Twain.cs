@@ -110,17 +110,17 @@ namespace MercatorResources
         {
             // The value is cached in ParamPos under "TWDEVICE_" plus the device type, so the
             // database is queried at most once per type.
-            var q = "TWDEVICE_" + TypeTwain;
+            var paramName = "TWDEVICE_" + TypeTwain;
             // Webcams use "*" for both device and user; scanners use fixed defaults.
             var devicedefaut = TypeTwain == DeviceEnum.DynamicDotNetTwain ? "TWAIN2 FreeImage Software Scanner" : "*";
             var usr = TypeTwain == DeviceEnum.DynamicDotNetTwain ? "TWAIN:FreeImage Software Scanner" : "*";
-            if (!Globals.ParamPos.ContainsKey(q))
+            if (!Globals.ParamPos.ContainsKey(paramName))
             {
                 if (Globals.TunnelObject != null)
                 {
-                    var sql = string.Format("SELECT RTRIM(V_VALUE) V_VALUE FROM T_CAI_PARAMETRE WHERE V_NAME='{0}' AND (V_DEVICE='{1}' AND V_USER='{2}' OR V_DEVICE='DEFAULT')", q, devicedefaut, usr);
+                    var sql = string.Format("SELECT RTRIM(V_VALUE) V_VALUE FROM T_CAI_PARAMETRE WHERE V_NAME='{0}' AND (V_DEVICE='{1}' AND V_USER='{2}' OR V_DEVICE='DEFAULT')", paramName, devicedefaut, usr);
                     Globals.TunnelObject.DoCmd(sql, true);
-                    Globals.ParamPos.Add(q, "");
+                    Globals.ParamPos.Add(paramName, "");
                 }
                 else if(Globals.IsMajuro)
                 {
@@ -130,20 +130,20 @@ namespace MercatorResources
                         // Without a DEVICE setting, the workstation is identified by its
                         // upper-case machine name, sent as "DEVICE:<name>".
                         if (string.IsNullOrEmpty(device)) device = Environment.MachineName.ToUpper();
-                        command.CommandText = string.Format("SELECT RTRIM(V_VALUE) V_VALUE FROM T_CAI_PARAMETRE WHERE V_NAME='{0}' AND (V_DEVICE=@DDD AND V_USER='{2}' OR V_DEVICE='DEFAULT')", q, devicedefaut, usr);
+                        command.CommandText = string.Format("SELECT RTRIM(V_VALUE) V_VALUE FROM T_CAI_PARAMETRE WHERE V_NAME='{0}' AND (V_DEVICE=@DDD AND V_USER='{2}' OR V_DEVICE='DEFAULT')", paramName, devicedefaut, usr);
                         command.Parameters.AddWithValue("@DDD", "DEVICE:" + device.ToUpper()).SqlDbType = SqlDbType.Char;
                         // On failure nothing is cached and null is returned, so the next call
                         // queries again.
                         if (Api.SqlExec(Globals.RepData, command))
                         {
-                            Globals.ParamPos.Add(q, "");
+                            Globals.ParamPos.Add(paramName, "");
                         }
                         else return null;
                     }
                 }
             }
             // With neither a tunnel nor a Majuro station there is no database to ask: no device is set.
-            return Globals.ParamPos.TryGetValue(q, out var value) ? value : "";
+            return Globals.ParamPos.TryGetValue(paramName, out var value) ? value : "";
         }
 
         public byte[] AcquireFromCamToBytes(short sourceIndex)
